@@ -167,7 +167,7 @@ public class EPrescriptionWSStub
 
     bool Released(XElement prescription)
     {
-        return issued.Values.Any(i => (string)i.Attribute("series") == (string)prescription.Attribute("series")
-            && (string)i.Attribute("no") == (string)prescription.Attribute("no"));
+        var key = Key(Attributes(prescription), PrescribedKey);
+        return issued.Values.Any(i => Key(Attributes(i), PrescribedKey) == key);
     }
 }
